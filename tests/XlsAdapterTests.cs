@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace PM_App.Tests
+{
+    public class XlsAdapterTests
+    {
+        private const string ItemHeader = "idx,name,duramax,attribute,price";
+
+        private static XlsAdapter Open(string path)
+        {
+            var adapter = new XlsAdapter();
+            adapter.OpenDatabase(path);
+            return adapter;
+        }
+
+        private static Dictionary<string, object> Values(params object[] pairs)
+        {
+            var values = new Dictionary<string, object>();
+            for (int i = 0; i < pairs.Length; i += 2)
+                values[(string)pairs[i]] = pairs[i + 1];
+            return values;
+        }
+
+        [Fact]
+        public void OpenDatabase_LoadsServerFolderOrTheFolderOfOneFile()
+        {
+            string root = Sheets.NewFolder();
+            string data = Directory.CreateDirectory(Path.Combine(root, "Mir200", "Envir", "data")).FullName;
+            Sheets.Write(data, "cfg_item.xls", Sheets.Items);
+            string magicPath = Sheets.Write(data, "cfg_magic.xls", Sheets.Magic);
+
+            foreach (string path in new[] { root, magicPath })
+            {
+                using (var adapter = Open(path))
+                {
+                    Assert.Equal(new[] { "StdItems", "Magic" }, adapter.GetTableNames());
+                    Assert.True(adapter.TestConnection());
+                }
+            }
+        }
+
+        [Fact]
+        public void OpenDatabase_ErrorPaths()
+        {
+            string empty = Sheets.NewFolder();
+            using (var adapter = new XlsAdapter())
+            {
+                Assert.Throws<ArgumentException>(() => adapter.OpenDatabase(""));
+                Assert.Equal("路径不存在", Assert.Throws<FileNotFoundException>(() => adapter.OpenDatabase(Path.Combine(empty, "missing"))).Message);
+                Assert.Contains("未能打开任何XLS文件", Assert.ThrowsAny<Exception>(() => adapter.OpenDatabase(empty)).Message);
+                Assert.Throws<InvalidOperationException>(() => adapter.GetTableNames());
+                Assert.Contains("未打开", Assert.Throws<InvalidOperationException>(() => adapter.GetTableData("Magic")).Message);
+            }
+        }
+
+        [Fact]
+        public void GetTableData_FindsHeaderBelowCommentAndUnpacksAttribute()
+        {
+            string folder = Sheets.NewFolder();
+            Sheets.Write(folder, "cfg_item.xls", Sheets.Items);
+            using (var adapter = Open(folder))
+            {
+                var table = adapter.GetTableData("StdItems");
+                var names = table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
+                Assert.Equal(new[] { "idx", "name", "duramax", "HP", "MP", "AC", "AC2", "MAC", "MAC2", "DC", "DC2",
+                    "MC", "MC2", "SC", "SC2", "HIT", "SPEED", "price", "X15" }, names.Take(19));
+                Assert.Equal(4, table.Rows.Count);
+                var row = table.Rows[0];
+                Assert.Equal("木剑", row["name"]);
+                Assert.Equal("15", row["HP"]);
+                Assert.Equal("2", row["DC"]);
+                Assert.All(names.Skip(4).Where(n => n != "DC" && n != "price"), n => Assert.Equal("0", row[n]));
+            }
+        }
+
+        [Fact]
+        public void GetTableColumns_ListsHeaderCells()
+        {
+            string folder = Sheets.NewFolder();
+            Sheets.Write(folder, "cfg_item.xls", Sheets.Items);
+            using (var adapter = Open(folder))
+                Assert.Equal(ItemHeader.Split(','), adapter.GetTableColumns("StdItems").Select(c => c.Name));
+        }
+
+        [Fact]
+        public void InsertRecordAndInsertRecords_ReachTheFileOnDispose()
+        {
+            string folder = Sheets.NewFolder();
+            string path = Sheets.Write(folder, "cfg_magic.xls", Sheets.Magic);
+            using (var adapter = Open(folder))
+            {
+                adapter.InsertRecord("Magic", Values("idx", 5, "name", "e"));
+                adapter.InsertRecords("Magic", new List<Dictionary<string, object>> { Values("idx", 6, "name", "f"), Values("name", "g", "level", 3) });
+            }
+            Assert.Equal(new[] { "5,e", "6,f", ",g" }, Sheets.Read(path).Skip(5));
+        }
+
+        [Fact]
+        public void UpdateRecord_WritesPlainColumnAndRebuildsAttribute()
+        {
+            string folder = Sheets.NewFolder();
+            string path = Sheets.Write(folder, "cfg_item.xls", Sheets.Items);
+            using (var adapter = Open(folder))
+                adapter.UpdateRecord("StdItems", Values("price", 120, "HP", "99"), Values("idx", 1));
+            Assert.Equal("1,木剑,5000,3#1#99|3#3#2|,120", Sheets.Read(path)[2]);
+        }
+
+        [Fact]
+        public void ClearTable_KeepsRowsUpToTheHeader()
+        {
+            string folder = Sheets.NewFolder();
+            string path = Sheets.Write(folder, "cfg_item.xls", Sheets.Items);
+            using (var adapter = Open(folder))
+                adapter.ClearTable("StdItems");
+            Assert.Equal(new[] { "// 物品表", ItemHeader }, Sheets.Read(path));
+        }
+
+        [Fact]
+        public void XlsFileWithXlsxContent_OpensThroughFallbackAndDeletes()
+        {
+            string folder = Sheets.NewFolder();
+            string path = Sheets.Write(folder, "cfg_magic.xls", Sheets.Magic, xlsx: true);
+            using (var adapter = Open(folder))
+            {
+                Assert.Equal(4, adapter.GetTableData("Magic").Rows.Count);
+                adapter.DeleteRecord("Magic", Values("idx", 2));
+                Assert.Equal(new[] { "idx,name", "1,a", "3,c", "4,d" }, Sheets.Read(path));
+            }
+        }
+
+        [Fact]
+        public void AddColumn_SavesAtOnce()
+        {
+            string folder = Sheets.NewFolder();
+            string path = Sheets.Write(folder, "cfg_magic.xls", Sheets.Magic);
+            using (var adapter = Open(folder))
+            {
+                adapter.AddColumn("Magic", "level", "string");
+                Assert.Equal(new[] { "idx,name,level", "1,a," }, Sheets.Read(path).Take(2));
+            }
+        }
+
+        [Fact]
+        public void DropColumn_SavesAtOnce()
+        {
+            string folder = Sheets.NewFolder();
+            string path = Sheets.Write(folder, "cfg_item.xls", Sheets.Items);
+            using (var adapter = Open(folder))
+            {
+                adapter.DropColumn("StdItems", "attribute");
+                Assert.Equal(new[] { "// 物品表", "idx,name,duramax,price", "1,木剑,5000,100", "2,铁剑,6000,300", "3,布衣,6000,50", "4,皮甲,3000,80" },
+                    Sheets.Read(path));
+            }
+        }
+
+    }
+}
