@@ -93,6 +93,7 @@ namespace PM_App
             _workbooks = new Dictionary<string, IWorkbook>();
             _filePaths = new Dictionary<string, string>();
             _dataChanged = false;
+            _saveTimer = new System.Threading.Timer(_ => SaveWorkbook(), null, Timeout.Infinite, Timeout.Infinite);
         }
 
         /// <summary>
@@ -1311,8 +1312,8 @@ namespace PM_App
                 _modifiedTables.Add(tableName);
             }
 
-            // This is a one-shot 100 ms delay that restarts on every change. If no timer has been
-            // created, nothing is scheduled, and pending tables are written only by Dispose.
+            // This is a one-shot 100 ms delay that restarts on every change. When it fires,
+            // SaveWorkbook writes the pending tables.
             _saveTimer?.Change(100, Timeout.Infinite);
         }
 

@@ -102,6 +102,21 @@ namespace PM_App.Tests
         }
 
         [Fact]
+        public void InsertRecord_IsSavedByTheTimerWithoutDispose()
+        {
+            string folder = Sheets.NewFolder();
+            string path = Sheets.Write(folder, "cfg_magic.xls", Sheets.Magic);
+            var adapter = Open(folder);
+            adapter.InsertRecord("Magic", Values("idx", 5, "name", "e"));
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                try { return Sheets.Read(path).Contains("5,e"); }
+                catch (Exception) { return false; }
+            }, 5000));
+            adapter.Dispose();
+        }
+
+        [Fact]
         public void UpdateRecord_WritesPlainColumnAndRebuildsAttribute()
         {
             string folder = Sheets.NewFolder();
