@@ -245,7 +245,7 @@ namespace PM_App
                 int attributeColumnIndex = -1; // attribute列的索引
                 int duramaxColumnIndex = -1; // duramax列的索引（用于对齐）
                 int expColumnIndex = -1; // exp列的索引（用于对齐）
-                var columnNames = new List<string>();
+                var columnNames = new Dictionary<int, string>(); // 表格列索引 -> DataTable列名
 
                 for (var j = 0; j < headerRow.LastCellNum; j++)
                 {
@@ -312,7 +312,7 @@ namespace PM_App
                         expColumnIndex = dataTable.Columns.Count;
                     }
 
-                    columnNames.Add(columnName);
+                    columnNames.Add(j, columnName);
                     dataTable.Columns.Add(columnName, typeof(string));
                 }
 
@@ -389,7 +389,8 @@ namespace PM_App
                             continue;
                         }
 
-                        if (dataTable.Columns.Contains(columnName))
+                        // 使用表头循环为该列取的名称（未定义N、name_N 等）
+                        if (columnNames.TryGetValue(j, out columnName))
                         {
                             var cell = dataRow.GetCell(j);
                             string cellValue = cell != null ? GetCellValue(cell) : string.Empty;

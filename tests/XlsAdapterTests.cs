@@ -80,6 +80,26 @@ namespace PM_App.Tests
         }
 
         [Fact]
+        public void GetTableData_GeneratedAndRepeatedColumnsGetTheirData()
+        {
+            string folder = Sheets.NewFolder();
+            Sheets.Write(folder, "cfg_magic.xls", new[]
+            {
+                new object[] { "// 技能表" },
+                new object[] { "idx", "name", null, "name" },
+                new object[] { 1, "火球", "X", "火球2" },
+                new object[] { 2, "雷电", null, "雷电2" },
+            });
+            using (var adapter = Open(folder))
+            {
+                var table = adapter.GetTableData("Magic");
+                Assert.Equal(new[] { "idx", "name", "未定义3", "name_3" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+                Assert.Equal(new object[] { "1", "火球", "X", "火球2" }, table.Rows[0].ItemArray);
+                Assert.Equal(new object[] { "2", "雷电", "", "雷电2" }, table.Rows[1].ItemArray);
+            }
+        }
+
+        [Fact]
         public void GetTableColumns_ListsHeaderCells()
         {
             string folder = Sheets.NewFolder();
