@@ -641,7 +641,12 @@ namespace PM_App
                         sheet.RemoveRow(dataRow);
                         if (i < sheet.LastRowNum)
                         {
-                            sheet.ShiftRows(i + 1, sheet.LastRowNum, -1);
+                            int lastRowNum = sheet.LastRowNum;
+                            sheet.ShiftRows(i + 1, lastRowNum, -1);
+                            // .xls 移位后原最后一行仍留在表中（没有单元格），删除它
+                            var emptyRow = sheet.GetRow(lastRowNum);
+                            if (emptyRow != null)
+                                sheet.RemoveRow(emptyRow);
                         }
                         deletedCount++;
                     }

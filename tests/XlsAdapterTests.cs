@@ -157,6 +157,20 @@ namespace PM_App.Tests
         }
 
         [Fact]
+        public void DeleteRecord_SavesAtOnceWithNoBlankRowsLeft()
+        {
+            string folder = Sheets.NewFolder();
+            string path = Sheets.Write(folder, "cfg_magic.xls", Sheets.Magic);
+            using (var adapter = Open(folder))
+            {
+                adapter.DeleteRecord("Magic", Values("idx", 2));
+                adapter.DeleteRecord("Magic", Values("idx", 3));
+                Assert.Equal(new[] { "idx,name", "1,a", "4,d" }, Sheets.Read(path));
+                Assert.Equal(2, adapter.GetTableData("Magic").Rows.Count);
+            }
+        }
+
+        [Fact]
         public void XlsFileWithXlsxContent_OpensThroughFallbackAndDeletes()
         {
             string folder = Sheets.NewFolder();
