@@ -764,9 +764,7 @@ namespace PM_App
                     var cell = headerRow.GetCell(j);
                     if (cell != null)
                     {
-                        // Header cells must hold text. StringCellValue throws on a numeric header
-                        // cell, and that aborts the whole update.
-                        string header = cell.StringCellValue;
+                        string header = GetCellValue(cell);
                         if (header.Equals(pkColumnName, StringComparison.OrdinalIgnoreCase))
                             pkColIndex = j;
                         if (header.Equals(idxColumnName, StringComparison.OrdinalIgnoreCase))

@@ -184,6 +184,23 @@ namespace PM_App.Tests
         }
 
         [Fact]
+        public void BatchUpdateIndexes_ReadsANumericHeaderCell()
+        {
+            string folder = Sheets.NewFolder();
+            string path = Sheets.Write(folder, "cfg_magic.xls", new[]
+            {
+                new object[] { "idx", "name", 1 },
+                new object[] { 1, "a" },
+                new object[] { 2, "b" },
+            });
+            using (var adapter = Open(folder))
+            {
+                Assert.Equal(1, adapter.BatchUpdateIndexes("Magic", "idx", "name", new List<(object, int)> { ("a", 9) }));
+                Assert.Equal(new[] { "idx,name,1", "9,a", "2,b" }, Sheets.Read(path));
+            }
+        }
+
+        [Fact]
         public void AddColumn_SavesAtOnce()
         {
             string folder = Sheets.NewFolder();
