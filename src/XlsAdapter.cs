@@ -1720,45 +1720,8 @@ namespace PM_App
                 return; // 防止在DataTable为空时清除整表数据
             }
 
-            // 清除表头以下的所有现有数据
-            int lastRow = sheet.LastRowNum;
-            int rowsDeleted = 0;
-            for (int i = lastRow; i > headerRowIndex; i--)
-            {
-                var row = sheet.GetRow(i);
-                if (row != null)
-                {
-                    sheet.RemoveRow(row);
-                    rowsDeleted++;
-                }
-            }
-            Console.WriteLine($"[SaveSheetData] 已删除 {rowsDeleted} 行数据");
-
-            // 写入新数据
-            for (int i = 0; i < dataTable.Rows.Count; i++)
-            {
-                var dataRow = sheet.CreateRow(headerRowIndex + 1 + i);
-                // Cells are written by DataTable column position starting at sheet column 0, not
-                // matched to header names.
-                for (int j = 0; j < dataTable.Columns.Count; j++)
-                {
-                    var cell = dataRow.CreateCell(j);
-                    object value = dataTable.Rows[i][j];
-                    
-                    if (value != null && value != DBNull.Value)
-                    {
-                        string strValue = value.ToString() ?? string.Empty;
-                        if (double.TryParse(strValue, out double numValue))
-                        {
-                            cell.SetCellValue(numValue);
-                        }
-                        else
-                        {
-                            cell.SetCellValue(strValue);
-                        }
-                    }
-                }
-            }
+            // 按表头顺序写入，基本属性和扩展属性列打包回attribute列
+            SaveSheetDataFromDataTable(workbook, tableName, dataTable);
             
             Console.WriteLine($"[SaveSheetData] 已写入 {dataTable.Rows.Count} 行数据到Sheet");
         }

@@ -36,5 +36,27 @@ namespace PM_App.Tests
             }
         }
 
+        [Fact]
+        public void ClosingForm1_WritesPendingChangesFromTheGridInHeaderOrder()
+        {
+            string folder = Sheets.NewFolder();
+            string itemPath = Sheets.Write(folder, "cfg_item.xls", Sheets.Items);
+            using (var form = new Form1(folder))
+            {
+                form.Show();
+                Find<DataGridView>(form, "dataGridView1").Rows[0].Cells["name"].Value = "青铜剑";
+                var manager = (DatabaseOperationManager)typeof(Form1).GetField("_manager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                manager.Adapter.UpdateRecord("StdItems", new Dictionary<string, object> { { "price", 100 } }, new Dictionary<string, object> { { "idx", 1 } });
+                form.Close();
+            }
+            Assert.Equal(new[]
+            {
+                "// 物品表", "idx,name,duramax,attribute,price",
+                "1,青铜剑,5000,3#1#15|3#3#2|,100",
+                "2,铁剑,6000,3#3#4|3#4#9|,300",
+                "3,布衣,6000,,50",
+                "4,皮甲,3000,3#9#2|,80",
+            }, Sheets.Read(itemPath));
+        }
     }
 }
