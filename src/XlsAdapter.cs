@@ -1390,6 +1390,10 @@ namespace PM_App
                 }
             }
 
+            // 表头有attribute列且DataTable带属性列（StdItems、Monster）时，属性列打包写回attribute列
+            var attributeFields = _attributeIdToFieldName.Values.Where(dataTable.Columns.Contains).ToList();
+            bool packAttribute = columnIndexMap.TryGetValue("attribute", out int attributeColIndex) && attributeFields.Count > 0;
+
             int updatedCount = 0;
             int deletedCount = 0;
 
@@ -1429,7 +1433,7 @@ namespace PM_App
                 foreach (DataColumn column in dataTable.Columns)
                 {
                     // DataTable columns are matched to headers case-insensitively. Stat columns
-                    // with no header of their own are not written here.
+                    // have no header of their own and are packed into attribute below.
                     if (columnIndexMap.TryGetValue(column.ColumnName, out int colIndex))
                     {
                         object value = dataRow[column];
@@ -1447,6 +1451,19 @@ namespace PM_App
                             SetCellValueSmart(cell, value, column.ColumnName);
                             updatedCount++;
                         }
+                    }
+                }
+
+                if (packAttribute)
+                {
+                    string newAttribute = BuildAttributeFieldFromValues(attributeFields.ToDictionary(f => f, f => dataRow[f]?.ToString()));
+                    var attributeCell = excelRow.GetCell(attributeColIndex) ?? excelRow.CreateCell(attributeColIndex);
+
+                    // 只在属性内容不同时改写，内容相同的单元格保持原样（如 3#1#10|3#1#5| 不改为 3#1#15|）
+                    if (BuildAttributeFieldFromValues(ParseAttributeField(GetCellValue(attributeCell))) != newAttribute)
+                    {
+                        SetCellValueSmart(attributeCell, newAttribute, "attribute");
+                        updatedCount++;
                     }
                 }
             }

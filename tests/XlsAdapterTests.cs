@@ -225,5 +225,33 @@ namespace PM_App.Tests
             }
         }
 
+        [Fact]
+        public void SaveFromDataTable_WritesEditsDeletesAddsAndPacksStats()
+        {
+            string folder = Sheets.NewFolder();
+            string path = Sheets.Write(folder, "cfg_item.xls", Sheets.Items);
+            using (var adapter = Open(folder))
+            {
+                var table = adapter.GetTableData("StdItems");
+                table.Rows[1]["price"] = "120";
+                table.Rows[1]["HP"] = "99";
+                table.Rows[2].Delete();
+                var added = table.NewRow();
+                added["idx"] = "7";
+                added["name"] = "金剑";
+                table.Rows.Add(added);
+
+                adapter.SaveFromDataTable("StdItems", table);
+
+                Assert.Equal(new[]
+                {
+                    "// 物品表", ItemHeader,
+                    "1,木剑,5000,3#1#10|3#1#5|3#3#2|,100",
+                    "2,铁剑,6000,3#1#99|3#3#4|3#4#9|,120",
+                    "4,皮甲,3000,3#9#2|,80",
+                    "7,金剑,,,",
+                }, Sheets.Read(path));
+            }
+        }
     }
 }
