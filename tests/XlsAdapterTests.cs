@@ -126,10 +126,14 @@ namespace PM_App.Tests
         {
             string folder = Sheets.NewFolder();
             string path = Sheets.Write(folder, "cfg_magic.xls", Sheets.Magic);
+            var written = File.GetLastWriteTimeUtc(path);
             var adapter = Open(folder);
             adapter.InsertRecord("Magic", Values("idx", 5, "name", "e"));
             Assert.True(SpinWait.SpinUntil(() =>
             {
+                // 文件被定时保存改写之后才读取，读取时打开文件会使保存失败
+                if (File.GetLastWriteTimeUtc(path) == written)
+                    return false;
                 try { return Sheets.Read(path).Contains("5,e"); }
                 catch (Exception) { return false; }
             }, 5000));
