@@ -508,8 +508,8 @@ namespace PM_App
                 var headerRowIndex = FindHeaderRowIndex(sheet);
                 var headerRow = sheet.GetRow(headerRowIndex);
 
-                // The new row goes after LastRowNum. Columns are matched to headers by exact text
-                // and keys with no header are ignored.
+                // The new row goes after LastRowNum. Columns are matched to headers by exact text;
+                // stat keys (HP …) are packed into attribute, other keys with no header are ignored.
                 var newRowIndex = sheet.LastRowNum + 1;
                 var dataRow = sheet.CreateRow(newRowIndex);
 
@@ -522,6 +522,9 @@ namespace PM_App
                         SetCellValue(cell, values[columnName]);
                     }
                 }
+
+                // 属性值（HP 等）没有表头，打包写入attribute列
+                UpdateRowValues(dataRow, headerRow, GetAttributeValues(values));
 
                 OnDataChanged(tableName);
             }
@@ -561,6 +564,9 @@ namespace PM_App
                             SetCellValue(cell, record[columnName]);
                         }
                     }
+
+                    // 属性值（HP 等）没有表头，打包写入attribute列
+                    UpdateRowValues(dataRow, headerRow, GetAttributeValues(record));
                 }
 
                 OnDataChanged(tableName);
@@ -1008,9 +1014,9 @@ namespace PM_App
                         }
                     }
 
-                    // 删除最后一个单元格
+                    // 删除最后一个单元格（只在该行到达被删除的列时；较短的行没有移位）
                     var lastCell = row.GetCell(row.LastCellNum - 1);
-                    if (lastCell != null)
+                    if (lastCell != null && lastCell.ColumnIndex >= colIndex)
                     {
                         row.RemoveCell(lastCell);
                     }
@@ -1161,7 +1167,7 @@ namespace PM_App
         private void SetCellValue(ICell cell, object value)
         {
             // The order matters: number first, then date, then bool. "1" is stored as a number and
-            // "true" as a boolean. Any text that parses as a date becomes a date cell.
+            // "true" as a boolean. Only a DateTime value becomes a date cell; text stays text.
             if (value == null || value == DBNull.Value)
             {
                 cell.SetCellValue(string.Empty);
@@ -1178,8 +1184,8 @@ namespace PM_App
                 return;
             }
 
-            // 尝试解析为日期
-            if (DateTime.TryParse(strValue, out DateTime dateValue))
+            // 日期值
+            if (value is DateTime dateValue)
             {
                 cell.SetCellValue(dateValue);
                 return;
@@ -1375,19 +1381,17 @@ namespace PM_App
             var headerRow = sheet.GetRow(headerRowIndex);
             if (headerRow == null) return 0;
 
-            // 构建列名到列索引的映射
+            // 构建列名到列索引的映射（与 GetTableData 的列名一致：空表头为 未定义N，重复的列名为 name_N）
             var columnIndexMap = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             for (int j = 0; j < headerRow.LastCellNum; j++)
             {
                 var cell = headerRow.GetCell(j);
-                if (cell != null)
+                string columnName = cell != null ? GetCellValue(cell).Trim() : string.Empty;
+                if (string.IsNullOrEmpty(columnName))
                 {
-                    string columnName = GetCellValue(cell).Trim();
-                    if (!string.IsNullOrEmpty(columnName))
-                    {
-                        columnIndexMap[columnName] = j;
-                    }
+                    columnName = $"未定义{j + 1}";
                 }
+                columnIndexMap[columnIndexMap.ContainsKey(columnName) ? $"{columnName}_{j}" : columnName] = j;
             }
 
             // 表头有attribute列且DataTable带属性列（StdItems、Monster）时，属性列打包写回attribute列
@@ -1456,11 +1460,14 @@ namespace PM_App
 
                 if (packAttribute)
                 {
-                    string newAttribute = BuildAttributeFieldFromValues(attributeFields.ToDictionary(f => f, f => dataRow[f]?.ToString()));
+                    // 映射表以外的属性ID取自该行原来的attribute单元格（删除行后它在表格中的位置靠后，尚未被改写）
+                    string originalAttribute = GetCellValue(sheet.GetRow(headerRowIndex + 1 + dataTable.Rows.IndexOf(dataRow))?.GetCell(attributeColIndex));
+                    string newAttribute = BuildAttributeFieldFromValues(attributeFields.ToDictionary(f => f, f => dataRow[f]?.ToString())) + GetUnmappedAttributeItems(originalAttribute);
                     var attributeCell = excelRow.GetCell(attributeColIndex) ?? excelRow.CreateCell(attributeColIndex);
+                    string currentAttribute = GetCellValue(attributeCell);
 
                     // 只在属性内容不同时改写，内容相同的单元格保持原样（如 3#1#10|3#1#5| 不改为 3#1#15|）
-                    if (BuildAttributeFieldFromValues(ParseAttributeField(GetCellValue(attributeCell))) != newAttribute)
+                    if (BuildAttributeFieldFromValues(ParseAttributeField(currentAttribute)) + GetUnmappedAttributeItems(currentAttribute) != newAttribute)
                     {
                         SetCellValueSmart(attributeCell, newAttribute, "attribute");
                         updatedCount++;
@@ -1670,7 +1677,7 @@ namespace PM_App
                     return;
 
                 // The flag is cleared before writing. A table that fails is logged, not rethrown,
-                // and is still dropped from the pending set.
+                // and stays in the pending set with the flag set again, so the next save writes it.
                 _dataChanged = false;
 
                 // 如果有变更记录，只保存变更的表；否则保存全部
@@ -1696,16 +1703,16 @@ namespace PM_App
                             }
                             
                             System.Diagnostics.Debug.WriteLine($"[SaveWorkbook] 已保存表: {tableName}");
+                            // 清除已保存的表记录
+                            _modifiedTables.Remove(tableName);
                         }
                         catch (Exception ex)
                         {
                             System.Diagnostics.Debug.WriteLine($"[SaveWorkbook] 保存 {tableName} 失败: {ex.Message}");
+                            _dataChanged = true;
                         }
                     }
                 }
-                
-                // 清空已保存的表记录
-                _modifiedTables.Clear();
             }
         }
 
@@ -1952,14 +1959,33 @@ namespace PM_App
                 }
 
                 // Items follow the dictionary's enumeration order, not id order. Each one already
-                // ends with '|', so they are joined with no separator. Ids that parsing dropped
-                // are not written back.
-                return string.Join("", attributeItems);
+                // ends with '|', so they are joined with no separator. Items of the original cell
+                // whose ids are not in the map follow unchanged.
+                return string.Join("", attributeItems) + GetUnmappedAttributeItems(originalAttribute);
             }
             catch
             {
                 return originalAttribute ?? string.Empty;
             }
+        }
+
+        /// <summary>
+        /// 取出attribute字段中属性ID不在映射表中的属性项（如 3#23#5|），重建attribute时原样保留
+        /// </summary>
+        private string GetUnmappedAttributeItems(string attributeValue)
+        {
+            return string.Concat((attributeValue ?? string.Empty).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
+                .Where(item => item.Split('#').Length >= 3 && int.TryParse(item.Split('#')[1], out int attributeId) && !_attributeIdToFieldName.ContainsKey(attributeId))
+                .Select(item => item + "|"));
+        }
+
+        /// <summary>
+        /// 取出属性字段（HP 等）的值
+        /// </summary>
+        private Dictionary<string, object> GetAttributeValues(Dictionary<string, object> values)
+        {
+            return values.Where(kvp => _attributeIdToFieldName.Values.Contains(kvp.Key, StringComparer.OrdinalIgnoreCase))
+                .ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
         }
 
         /// <summary>

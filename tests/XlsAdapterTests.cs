@@ -12,6 +12,9 @@ namespace PM_App.Tests
     {
         private const string ItemHeader = "idx,name,duramax,attribute,price";
 
+        // 皮甲的attribute单元格带映射表以外的属性ID 23
+        private static readonly object[][] ItemsWithUnmappedId = Sheets.Items.Take(5).Concat(new[] { new object[] { 4, "皮甲", 3000, "3#9#2|3#23#7|", 80 } }).ToArray();
+
         private static XlsAdapter Open(string path)
         {
             var adapter = new XlsAdapter();
@@ -80,10 +83,10 @@ namespace PM_App.Tests
         }
 
         [Fact]
-        public void GetTableData_GeneratedAndRepeatedColumnsGetTheirData()
+        public void GeneratedAndRepeatedColumns_AreReadAndSavedUnderTheirOwnColumns()
         {
             string folder = Sheets.NewFolder();
-            Sheets.Write(folder, "cfg_magic.xls", new[]
+            string path = Sheets.Write(folder, "cfg_magic.xls", new[]
             {
                 new object[] { "// 技能表" },
                 new object[] { "idx", "name", null, "name" },
@@ -96,6 +99,10 @@ namespace PM_App.Tests
                 Assert.Equal(new[] { "idx", "name", "未定义3", "name_3" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
                 Assert.Equal(new object[] { "1", "火球", "X", "火球2" }, table.Rows[0].ItemArray);
                 Assert.Equal(new object[] { "2", "雷电", "", "雷电2" }, table.Rows[1].ItemArray);
+
+                table.Rows[1]["未定义3"] = "Z";
+                adapter.SaveFromDataTable("Magic", table);
+                Assert.Equal(new[] { "// 技能表", "idx,name,,name", "1,火球,X,火球2", "2,雷电,Z,雷电2" }, Sheets.Read(path));
             }
         }
 
@@ -113,12 +120,16 @@ namespace PM_App.Tests
         {
             string folder = Sheets.NewFolder();
             string path = Sheets.Write(folder, "cfg_magic.xls", Sheets.Magic);
+            string itemPath = Sheets.Write(folder, "cfg_item.xls", Sheets.Items);
             using (var adapter = Open(folder))
             {
                 adapter.InsertRecord("Magic", Values("idx", 5, "name", "e"));
                 adapter.InsertRecords("Magic", new List<Dictionary<string, object>> { Values("idx", 6, "name", "f"), Values("name", "g", "level", 3) });
+                adapter.InsertRecord("StdItems", Values("idx", 5, "name", "铜剑", "HP", "30", "DC", "3"));
+                adapter.InsertRecords("StdItems", new List<Dictionary<string, object>> { Values("idx", 6, "MP", "7") });
             }
             Assert.Equal(new[] { "5,e", "6,f", ",g" }, Sheets.Read(path).Skip(5));
+            Assert.Equal(new[] { "5,铜剑,,3#1#30|3#3#3|", "6,,,3#2#7|" }, Sheets.Read(itemPath).Skip(6));
         }
 
         [Fact]
@@ -137,17 +148,29 @@ namespace PM_App.Tests
                 try { return Sheets.Read(path).Contains("5,e"); }
                 catch (Exception) { return false; }
             }, 5000));
+
+            // 文件被占用时定时保存失败，更改仍待保存，释放时写入
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                adapter.InsertRecord("Magic", Values("idx", 6, "name", "f"));
+                Thread.Sleep(500);
+            }
             adapter.Dispose();
+            Assert.Contains("6,f", Sheets.Read(path));
         }
 
         [Fact]
         public void UpdateRecord_WritesPlainColumnAndRebuildsAttribute()
         {
             string folder = Sheets.NewFolder();
-            string path = Sheets.Write(folder, "cfg_item.xls", Sheets.Items);
+            string path = Sheets.Write(folder, "cfg_item.xls", ItemsWithUnmappedId);
             using (var adapter = Open(folder))
+            {
                 adapter.UpdateRecord("StdItems", Values("price", 120, "HP", "99"), Values("idx", 1));
+                adapter.UpdateRecord("StdItems", Values("AC", "3"), Values("idx", 4));
+            }
             Assert.Equal("1,木剑,5000,3#1#99|3#3#2|,120", Sheets.Read(path)[2]);
+            Assert.Equal("4,皮甲,3000,3#9#3|3#23#7|,80", Sheets.Read(path)[5]);
         }
 
         [Fact]
@@ -220,11 +243,11 @@ namespace PM_App.Tests
         public void DropColumn_SavesAtOnce()
         {
             string folder = Sheets.NewFolder();
-            string path = Sheets.Write(folder, "cfg_item.xls", Sheets.Items);
+            string path = Sheets.Write(folder, "cfg_item.xls", Sheets.Items.Concat(new[] { new object[] { 5, "草鞋" } }).ToArray());
             using (var adapter = Open(folder))
             {
                 adapter.DropColumn("StdItems", "attribute");
-                Assert.Equal(new[] { "// 物品表", "idx,name,duramax,price", "1,木剑,5000,100", "2,铁剑,6000,300", "3,布衣,6000,50", "4,皮甲,3000,80" },
+                Assert.Equal(new[] { "// 物品表", "idx,name,duramax,price", "1,木剑,5000,100", "2,铁剑,6000,300", "3,布衣,6000,50", "4,皮甲,3000,80", "5,草鞋" },
                     Sheets.Read(path));
             }
         }
@@ -233,13 +256,14 @@ namespace PM_App.Tests
         public void SaveFromDataTable_WritesEditsDeletesAddsAndPacksStats()
         {
             string folder = Sheets.NewFolder();
-            string path = Sheets.Write(folder, "cfg_item.xls", Sheets.Items);
+            string path = Sheets.Write(folder, "cfg_item.xls", ItemsWithUnmappedId);
             using (var adapter = Open(folder))
             {
                 var table = adapter.GetTableData("StdItems");
                 table.Rows[1]["price"] = "120";
                 table.Rows[1]["HP"] = "99";
                 table.Rows[2].Delete();
+                table.Rows[3]["HP"] = "1";
                 var added = table.NewRow();
                 added["idx"] = "7";
                 added["name"] = "金剑";
@@ -252,7 +276,7 @@ namespace PM_App.Tests
                     "// 物品表", ItemHeader,
                     "1,木剑,5000,3#1#10|3#1#5|3#3#2|,100",
                     "2,铁剑,6000,3#1#99|3#3#4|3#4#9|,120",
-                    "4,皮甲,3000,3#9#2|,80",
+                    "4,皮甲,3000,3#1#1|3#9#2|3#23#7|,80",
                     "7,金剑,,,",
                 }, Sheets.Read(path));
             }
