@@ -228,11 +228,8 @@ namespace PM_App
                 var workbook = _workbooks[tableName];
                 // 每个XLS文件只有一个sheet（索引0）
                 var sheet = workbook.GetSheetAt(0);
-                // 直接使用tableName作为DataTable的名称
-                string actualSheetName = tableName;
-
-                // 创建DataTable存储数据
-                var dataTable = new DataTable(actualSheetName);
+                // 创建DataTable存储数据，直接使用tableName作为DataTable的名称
+                var dataTable = new DataTable(tableName);
 
                 // 智能查找表头行：先找到表头行，再从下一行开始读取数据
                 int headerRowIndex = FindHeaderRowIndex(sheet);
@@ -1140,8 +1137,7 @@ namespace PM_App
                         // Date-formatted numbers come back as text in this fixed format.
                         return string.Format("{0:yyyy-MM-dd HH:mm:ss}", date);
                     }
-                    double numericValue = cell.NumericCellValue;
-                    return numericValue.ToString();
+                    return cell.NumericCellValue.ToString();
                 case CellType.String:
                     return cell.StringCellValue;
                 case CellType.Boolean:
@@ -1150,8 +1146,7 @@ namespace PM_App
                     // 对于公式，尝试获取计算后的值
                     try
                     {
-                        double formulaValue = cell.NumericCellValue;
-                        return formulaValue.ToString();
+                        return cell.NumericCellValue.ToString();
                     }
                     catch
                     {
