@@ -1755,8 +1755,8 @@ namespace PM_App
             try
             {
                 // 尝试通过反射获取Form1中对应的DataGridView和DataSource
-                var formManager = Type.GetType("PM_App.DatabaseOperationManager");
-                if (formManager == null) 
+                var managerType = Type.GetType("PM_App.DatabaseOperationManager");
+                if (managerType == null) 
                 {
                     Console.WriteLine("[GetCurrentDataTable] DatabaseOperationManager类型未找到");
                     return null;
@@ -2061,9 +2061,9 @@ namespace PM_App
                 if (Directory.Exists(path))
                 {
                     // 检查目录下是否存在任何映射的XLS文件
-                    foreach (var mapping in _tableToFileMapping.Values)
+                    foreach (var fileName in _tableToFileMapping.Values)
                     {
-                        string fullPath = Path.Combine(path, mapping);
+                        string fullPath = Path.Combine(path, fileName);
                         if (File.Exists(fullPath))
                         {
                             System.Diagnostics.Debug.WriteLine($"找到XLS目录: {path}");
